@@ -378,10 +378,14 @@ public class Verb_LaserEyeSweep : Verb
 	{
 		base.ExposeData();
 		// Saving the path, tick counter and initial position lets a sweep that was under way
-		// resume along the same points after loading.
+		// resume along the same points after loading; the path cells are rebuilt from the path.
 		Scribe_Collections.Look(ref path, "path", LookMode.Value);
 		Scribe_Values.Look(ref ticksToNextPathStep, "ticksToNextPathStep");
 		Scribe_Values.Look(ref initialTargetPosition, "initialTargetPosition");
+		if (Scribe.mode == LoadSaveMode.LoadingVars)
+		{
+			pathCells = new HashSet<IntVec3>(path.Select(point => point.ToIntVec3()));
+		}
 	}
 
 	private void CalculatePath(Vector3 target, List<Vector3> pathList, HashSet<IntVec3> pathCellsList, bool addRandomOffset = true)

@@ -95,6 +95,7 @@ namespace Verse
                 foreach (XmlElement element in doc.DocumentElement.ChildNodes.OfType<XmlElement>())
                 {
                     var def = (Def)Activator.CreateInstance(TypeOf(element, element.Name));
+                    def.defName = element["defName"].InnerText;
                     defs.Add(def);
                     elements.Add((def, element));
                 }
