@@ -551,18 +551,13 @@ namespace Verse
         }
 
         public DamageDef Def;
-        public float Amount, ArmorPenetration, Angle;
-        public Thing Instigator, IntendedTarget;
+        public float Amount;
 
         public DamageInfo(DamageDef def, float amount, float armorPenetration, float angle, Thing instigator,
             BodyPartRecord hitPart, ThingDef weapon, SourceCategory category, Thing intendedTarget)
         {
             Def = def;
             Amount = amount;
-            ArmorPenetration = armorPenetration;
-            Angle = angle;
-            Instigator = instigator;
-            IntendedTarget = intendedTarget;
         }
     }
 
@@ -598,7 +593,7 @@ namespace Verse
         public VerbProperties verbProps;
         public Thing caster;
         public VerbState state;
-        public LocalTargetInfo currentTarget, currentDestination;
+        public LocalTargetInfo currentTarget;
         protected int burstShotsLeft, ticksToNextBurstShot, lastShotTick = -999999;
 
         public object DirectOwner { get; set; }
@@ -653,7 +648,6 @@ namespace Verse
                 return false;
             }
             currentTarget = castTarg;
-            currentDestination = destTarg;
             int ticks = (int)Math.Round(verbProps.warmupTime * 60f);
             pawn.stances.curStance = new Stance_Warmup { verb = this, ticksLeft = ticks, ticksTotal = Math.Max(ticks, 1) };
             return true;
@@ -1045,7 +1039,6 @@ namespace Verse.Sound
     public class Sustainer
     {
         public SoundDef def;
-        public SoundInfo info;
         public int lastMaintainTick = -1;
 
         public void Maintain() => lastMaintainTick = Find.TickManager.TicksGame;
@@ -1055,7 +1048,7 @@ namespace Verse.Sound
     {
         public static Sustainer TrySpawnSustainer(this SoundDef def, SoundInfo info)
         {
-            var sustainer = new Sustainer { def = def, info = info };
+            var sustainer = new Sustainer { def = def };
             info.Maker.Map.sustainers.Add(sustainer);
             return sustainer;
         }

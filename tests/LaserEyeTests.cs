@@ -134,7 +134,7 @@ namespace LaserEyeGeneLib.Tests
         }
 
         [Fact]
-        public void JobWithoutVerbOrRefusedEndsIncompletableAndCoolsDown()
+        public void JobWithoutVerbOrRefusedEndsIncompletableAndNoTargetReport()
         {
             Map map = Mod.NewGame();
             Pawn caster = Mod.Spawn(map, "PlayerColony", 5, 5);
@@ -148,13 +148,7 @@ namespace LaserEyeGeneLib.Tests
             caster.jobs.lastJobEndCondition = JobCondition.None;
             ability.QueueCastingJob(new IntVec3(5, 0, 25), LocalTargetInfo.Invalid);
             Assert.Equal((null, JobCondition.Incompletable, true), (caster.jobs.curJob, caster.jobs.lastJobEndCondition, ability.OnCooldown));
-        }
 
-        [Fact]
-        public void AbilityWithoutTargetReportsTheVerb()
-        {
-            Map map = Mod.NewGame();
-            Pawn caster = Mod.Spawn(map, "PlayerColony", 5, 5);
             Mod.TunedAbility(caster, (def, verb) => def.targetRequired = false).QueueCastingJob(new IntVec3(5, 0, 15), LocalTargetInfo.Invalid);
             Assert.Equal("Using laser eye sweep.", caster.jobs.curDriver.GetReport());
         }

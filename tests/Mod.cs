@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Reflection;
-using HarmonyLib;
 using LaserEyeGeneLib;
 using RimWorld;
 using Verse;
@@ -16,7 +15,6 @@ namespace LaserEyeGeneLib.Tests
     {
         static Mod()
         {
-            _ = typeof(Harmony).Assembly.GetName();
             _ = typeof(MainEntry).Assembly.GetName();
             Host.LoadMod(Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../..")));
         }
