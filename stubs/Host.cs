@@ -31,6 +31,7 @@ namespace Verse
                 Assembly loaded = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name);
                 assemblies.Add(loaded ?? Assembly.LoadFrom(file));
             }
+            ModTypes = assemblies.Distinct().Where(a => a.GetName().Name != "0Harmony").SelectMany(a => a.GetTypes()).ToList();
             string hostFolder = Path.GetDirectoryName(typeof(Host).Assembly.Location);
             var keyedDoc = new XmlDocument();
             keyedDoc.Load(Path.Combine(hostFolder, "Keyed.xml"));
@@ -80,7 +81,8 @@ namespace Verse
             return Current.Game;
         }
 
-        private static IEnumerable<Type> ModTypes => assemblies.Distinct().Where(a => a.GetName().Name != "0Harmony").SelectMany(a => a.GetTypes());
+        // The host's and the mod's types, read once when the mod is loaded.
+        private static List<Type> ModTypes;
 
         public static Type FindType(string name) => ModTypes.FirstOrDefault(type => type.FullName == name || type.Name == name);
 
