@@ -384,6 +384,7 @@ public class Verb_LaserEyeSweep : Verb
 		Scribe_Values.Look(ref initialTargetPosition, "initialTargetPosition");
 		if (Scribe.mode == LoadSaveMode.LoadingVars)
 		{
+			path ??= new List<Vector3>();
 			pathCells = new HashSet<IntVec3>(path.Select(point => point.ToIntVec3()));
 		}
 	}
