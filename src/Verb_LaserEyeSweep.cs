@@ -89,13 +89,13 @@ public class Verb_LaserEyeSweep : Verb
 	{
 		get
 		{
-			Vector3 @vector = currentTarget.CenterVector3 - initialTargetPosition;
+			Vector3 targetMovement = currentTarget.CenterVector3 - initialTargetPosition;
 			// Clamps the upper index so it stays inside the list. With 4 shots there are 5 points,
 			// so at burstShotsLeft 4 both indices are 4.
-			int num = Mathf.Min(burstShotsLeft + 1, path.Count - 1);
-			// As progress falls from 1 to 0, the point moves from path[num] to
+			int upperIndex = Mathf.Min(burstShotsLeft + 1, path.Count - 1);
+			// As progress falls from 1 to 0, the point moves from path[upperIndex] to
 			// path[burstShotsLeft]. This is the sweep direction while burstShotsLeft counts down.
-			return Vector3.Lerp(path[burstShotsLeft], path[num], ShotProgress) + @vector;
+			return Vector3.Lerp(path[burstShotsLeft], path[upperIndex], ShotProgress) + targetMovement;
 		}
 	}
 
@@ -199,12 +199,12 @@ public class Verb_LaserEyeSweep : Verb
 	{
 		base.DrawHighlight(target);
 		CalculatePath(target.CenterVector3, tmpPath, tmpPathCells, addRandomOffset: false);
-		foreach (var item in tmpPathCells)
+		foreach (var pathCell in tmpPathCells)
 		{
 			ShootLine resultingLine;
 			// Computed for every preview cell, but always from the caster to the same target.
-			bool flag = TryFindShootLineFromTo(caster.Position, target, out resultingLine);
-			if ((verbProps.stopBurstWithoutLos && !flag) || !TryGetHitCell(resultingLine.Source, item, out var hitCell))
+			bool hasShootLine = TryFindShootLineFromTo(caster.Position, target, out resultingLine);
+			if ((verbProps.stopBurstWithoutLos && !hasShootLine) || !TryGetHitCell(resultingLine.Source, pathCell, out var hitCell))
 			{
 				continue;
 			}
@@ -255,8 +255,8 @@ public class Verb_LaserEyeSweep : Verb
 		{
 			return false;
 		}
-		var flag = TryFindShootLineFromTo(caster.Position, currentTarget, out var resultingLine);
-		if (verbProps.stopBurstWithoutLos && !flag)
+		var hasShootLine = TryFindShootLineFromTo(caster.Position, currentTarget, out var resultingLine);
+		if (verbProps.stopBurstWithoutLos && !hasShootLine)
 		{
 			return false;
 		}
@@ -266,8 +266,8 @@ public class Verb_LaserEyeSweep : Verb
 		// segment (progress 1).
 		ticksToNextPathStep = TicksBetweenBurstShots;
 		
-		var vector = InterpolatedPosition.Yto0().ToIntVec3();
-		if (!TryGetHitCell(resultingLine.Source, vector, out var hitCell))
+		var beamCell = InterpolatedPosition.Yto0().ToIntVec3();
+		if (!TryGetHitCell(resultingLine.Source, beamCell, out var hitCell))
 		{
 			// Returning true even when nothing can be hit reports this step as a successful shot,
 			// so the sweep keeps moving.
@@ -279,15 +279,15 @@ public class Verb_LaserEyeSweep : Verb
 			// The centre cell is marked so neighbour loops skip it. The centre cell itself is
 			// struck on every shot that reaches it.
 			hitCells.Add(hitCell);
-			foreach (var item in GetBeamHitNeighbourCells(resultingLine.Source, hitCell))
+			foreach (var neighbourCell in GetBeamHitNeighbourCells(resultingLine.Source, hitCell))
 			{
-				if (!hitCells.Contains(item))
+				if (!hitCells.Contains(neighbourCell))
 				{
 					// Neighbours that lie on the sweep get full damage, others half. For example,
 					// 10 base damage becomes 5.
-					var damageFactor = pathCells.Contains(item) ? 1f : 0.5f;
-					HitCell(item, resultingLine.Source, damageFactor);
-					hitCells.Add(item);
+					var damageFactor = pathCells.Contains(neighbourCell) ? 1f : 0.5f;
+					HitCell(neighbourCell, resultingLine.Source, damageFactor);
+					hitCells.Add(neighbourCell);
 				}
 			}
 		}
@@ -299,51 +299,51 @@ public class Verb_LaserEyeSweep : Verb
 		// Advance animation
 		ticksToNextPathStep--;
 
-		var vector = InterpolatedPosition;
-		var vector2 = vector.ToIntVec3();
+		var beamEnd = InterpolatedPosition;
+		var beamEndCell = beamEnd.ToIntVec3();
 		Vector3 casterEyeCellCenter = CasterEyeCellCenter;
-		var beamVector = vector - casterEyeCellCenter;
+		var beamVector = beamEnd - casterEyeCellCenter;
 		
 		// Beam length fitting for corners
-		float num = beamVector.MagnitudeHorizontal();
-		Vector3 normalized = beamVector.Yto0().normalized;
+		float beamLength = beamVector.MagnitudeHorizontal();
+		Vector3 direction = beamVector.Yto0().normalized;
 		// Shortens the beam at the last visible cell. For a beam 8 long whose end is 3 cells past
-		// the last visible cell, num becomes 5 and the end is recomputed along the same direction.
-		var intVec = GenSight.LastPointOnLineOfSight(caster.Position, vector2,
+		// the last visible cell, beamLength becomes 5 and the end is recomputed along the same direction.
+		var lastVisibleCell = GenSight.LastPointOnLineOfSight(caster.Position, beamEndCell,
 			cell => cell.CanBeSeenOverFast(caster.Map));
-		if (intVec.IsValid)
+		if (lastVisibleCell.IsValid)
 		{
-			num -= (vector2 - intVec).LengthHorizontal;
-			vector = casterEyeCellCenter + normalized * num;
-			vector2 = vector.ToIntVec3();
+			beamLength -= (beamEndCell - lastVisibleCell).LengthHorizontal;
+			beamEnd = casterEyeCellCenter + direction * beamLength;
+			beamEndCell = beamEnd.ToIntVec3();
 		}
 
-		Vector3 vector3 = LeftEyeDrawOffset + normalized * verbProps.beamStartOffset;
-		Vector3 vector4 = RightEyeDrawOffset + normalized * verbProps.beamStartOffset;
+		Vector3 leftStartOffset = LeftEyeDrawOffset + direction * verbProps.beamStartOffset;
+		Vector3 rightStartOffset = RightEyeDrawOffset + direction * verbProps.beamStartOffset;
 		// Offset of the exact end point from its cell centre, so the motes and effecter sit on the
 		// point rather than the cell centre.
-		Vector3 vector5 = vector - vector2.ToVector3Shifted();
-		MaintainEyeMote(leftMote, vector2, vector3, vector5);
-		MaintainEyeMote(rightMote, vector2, vector4, vector5);
+		Vector3 endOffset = beamEnd - beamEndCell.ToVector3Shifted();
+		MaintainEyeMote(leftMote, beamEndCell, leftStartOffset, endOffset);
+		MaintainEyeMote(rightMote, beamEndCell, rightStartOffset, endOffset);
 		
 		if (verbProps.beamGroundFleckDef != null && Rand.Chance(verbProps.beamFleckChancePerTick))
 		{
-			FleckMaker.Static(vector, caster.Map, verbProps.beamGroundFleckDef);
+			FleckMaker.Static(beamEnd, caster.Map, verbProps.beamGroundFleckDef);
 		}
 		if (endEffecter == null && verbProps.beamEndEffecterDef != null)
 		{
-			endEffecter = verbProps.beamEndEffecterDef.Spawn(vector2, caster.Map, vector5);
+			endEffecter = verbProps.beamEndEffecterDef.Spawn(beamEndCell, caster.Map, endOffset);
 		}
 		if (endEffecter != null)
 		{
-			endEffecter.offset = vector5;
-			endEffecter.EffectTick(new TargetInfo(vector2, caster.Map), TargetInfo.Invalid);
+			endEffecter.offset = endOffset;
+			endEffecter.EffectTick(new TargetInfo(beamEndCell, caster.Map), TargetInfo.Invalid);
 			// Counts the effecter down by hand because it is ticked here rather than by the map.
 			endEffecter.ticksLeft--;
 		}
-		ThrowLineFlecks(num, normalized);
-		ThrowEyeLineFlecks(LeftEyeCellCenter, num, normalized);
-		ThrowEyeLineFlecks(RightEyeCellCenter, num, normalized);
+		ThrowLineFlecks(beamLength, direction);
+		ThrowEyeLineFlecks(LeftEyeCellCenter, beamLength, direction);
+		ThrowEyeLineFlecks(RightEyeCellCenter, beamLength, direction);
 		sustainer?.Maintain();
 	}
 
@@ -389,39 +389,39 @@ public class Verb_LaserEyeSweep : Verb
 		}
 	}
 
-	private void CalculatePath(Vector3 target, List<Vector3> pathList, HashSet<IntVec3> pathCellsList, bool addRandomOffset = true)
+	private void CalculatePath(Vector3 target, List<Vector3> pathList, HashSet<IntVec3> pathCellSet, bool addRandomOffset = true)
 	{
 		pathList.Clear();
-		var vector = (target - CasterEyeCellCenter).Yto0();
-		var magnitude = vector.magnitude;
-		var normalized = vector.normalized;
+		var aim = (target - CasterEyeCellCenter).Yto0();
+		var distance = aim.magnitude;
+		var direction = aim.normalized;
 		// Perpendicular to the aim direction; the sweep steps sideways along it.
-		var normalized2 = normalized.RotatedBy(-90f);
+		var sideways = direction.RotatedBy(-90f);
 		// Narrows the sweep for close targets. With beamFullWidthRange 10 and a distance of 5, the
 		// width factor is 0.5; at 10 or more it is 1.
-		var num = verbProps.beamFullWidthRange > 0 ? Mathf.Min(magnitude / verbProps.beamFullWidthRange, 1f) : 1f;
+		var widthFactor = verbProps.beamFullWidthRange > 0 ? Mathf.Min(distance / verbProps.beamFullWidthRange, 1f) : 1f;
 		// Sideways step per shot. With beamWidth 3, factor 1 and 4 shots, each step is 1 cell.
-		var num2 = (verbProps.beamWidth + 1f) * num / ShotsPerBurst;
+		var step = (verbProps.beamWidth + 1f) * widthFactor / ShotsPerBurst;
 		// Start position
-		var vector2 = target.Yto0() - normalized2 * verbProps.beamWidth / 2f * num;
-		pathList.Add(vector2);
+		var point = target.Yto0() - sideways * verbProps.beamWidth / 2f * widthFactor;
+		pathList.Add(point);
 		for (var i = 0; i < ShotsPerBurst; i++)
 		{
 			// Random shift along the aim axis, from minus half a cell up to beamMaxDeviation minus
 			// half a cell.
-			var randomOffset = normalized * (Rand.Value * verbProps.beamMaxDeviation) - normalized / 2f;
+			var randomOffset = direction * (Rand.Value * verbProps.beamMaxDeviation) - direction / 2f;
 			// Curvature term that bows each point along the aim axis by beamCurvature, shifted
 			// back by half of beamMaxDeviation.
-			var vector3 = Mathf.Sin((i / (float)ShotsPerBurst + 0.5f) * 3.1415927f * 57.29578f) * verbProps.beamCurvature * -normalized - normalized * verbProps.beamMaxDeviation / 2f;
-			pathList.Add(addRandomOffset ? vector2 + (randomOffset + vector3) * num : vector2 + vector3 * num);
-			vector2 += normalized2 * num2;
+			var curvature = Mathf.Sin((i / (float)ShotsPerBurst + 0.5f) * 3.1415927f * 57.29578f) * verbProps.beamCurvature * -direction - direction * verbProps.beamMaxDeviation / 2f;
+			pathList.Add(addRandomOffset ? point + (randomOffset + curvature) * widthFactor : point + curvature * widthFactor);
+			point += sideways * step;
 		}
 		// Points falling in the same cell collapse in the set, so the cell count can be lower than
 		// the point count. MakeDamageInfo divides by this count.
-		pathCellsList.Clear();
-		foreach (var item in pathList)
+		pathCellSet.Clear();
+		foreach (var pathPoint in pathList)
 		{
-			pathCellsList.Add(item.ToIntVec3());
+			pathCellSet.Add(pathPoint.ToIntVec3());
 		}
 	}
 
@@ -429,16 +429,16 @@ public class Verb_LaserEyeSweep : Verb
 	{
 		// The last cell on the line that is in bounds and can be seen over; blocked lines end
 		// there.
-		var intVec = GenSight.LastPointOnLineOfSight(source, targetCell, cell => cell.InBounds(caster.Map) && cell.CanBeSeenOverFast(caster.Map));
-		if (verbProps.beamCantHitWithinMinRange && intVec.DistanceTo(source) < verbProps.minRange)
+		var lastVisibleCell = GenSight.LastPointOnLineOfSight(source, targetCell, cell => cell.InBounds(caster.Map) && cell.CanBeSeenOverFast(caster.Map));
+		if (verbProps.beamCantHitWithinMinRange && lastVisibleCell.DistanceTo(source) < verbProps.minRange)
 		{
 			hitCell = default;
 			return false;
 		}
 		// The result is true only when such a point exists. On false the target cell is still
 		// written, and callers ignore it.
-		hitCell = intVec.IsValid ? intVec : targetCell;
-		return intVec.IsValid;
+		hitCell = lastVisibleCell.IsValid ? lastVisibleCell : targetCell;
+		return lastVisibleCell.IsValid;
 	}
 
 	private IEnumerable<IntVec3> GetBeamHitNeighbourCells(IntVec3 source, IntVec3 pos)
@@ -486,12 +486,12 @@ public class Verb_LaserEyeSweep : Verb
 	{
 		// Impact cell for ignition: the current beam point, pulled back to the last visible cell
 		// when the line is blocked.
-		var intVec = InterpolatedPosition.Yto0().ToIntVec3();
-		var intVec2 = GenSight.LastPointOnLineOfSight(sourceCell, intVec,
+		var impactCell = InterpolatedPosition.Yto0().ToIntVec3();
+		var lastVisibleCell = GenSight.LastPointOnLineOfSight(sourceCell, impactCell,
 			cell => cell.InBounds(caster.Map) && cell.CanBeSeenOverFast(caster.Map));
-		if (intVec2.IsValid)
+		if (lastVisibleCell.IsValid)
 		{
-			intVec = intVec2;
+			impactCell = lastVisibleCell;
 		}
 		if (thing == null || verbProps.beamDamageDef == null)
 		{
@@ -501,16 +501,16 @@ public class Verb_LaserEyeSweep : Verb
 		// across the whole sweep.
 		var angleFlat = (currentTarget.Cell - caster.Position).AngleFlat;
 		var dinfo = MakeDamageInfo(damageFactor, angleFlat);
-		var battleLogEntry_RangedImpact = MakeImpactLog(thing);
-		if (battleLogEntry_RangedImpact != null)
+		var impactLog = MakeImpactLog(thing);
+		if (impactLog != null)
 		{
-			thing.TakeDamage(dinfo).AssociateWithLog(battleLogEntry_RangedImpact);
+			thing.TakeDamage(dinfo).AssociateWithLog(impactLog);
 		}
 		else
 		{
 			thing.TakeDamage(dinfo);
 		}
-		TryIgniteThingOrCell(thing, intVec);
+		TryIgniteThingOrCell(thing, impactCell);
 	}
 
 	private DamageInfo MakeDamageInfo(float damageFactor, float angleFlat)
@@ -527,9 +527,9 @@ public class Verb_LaserEyeSweep : Verb
 			baseDamage = verbProps.beamDamageDef.defaultDamage * damageFactor;
 		}
 		baseDamage *= DamageMultiplier;
-		var item = (base.EquipmentSource as Thing)?.def;
+		var weaponDef = (base.EquipmentSource as Thing)?.def;
 		return new DamageInfo(verbProps.beamDamageDef, baseDamage, verbProps.beamDamageDef.defaultArmorPenetration,
-			angleFlat, caster, null, item, DamageInfo.SourceCategory.ThingOrUnknown, currentTarget.Thing);
+			angleFlat, caster, null, weaponDef, DamageInfo.SourceCategory.ThingOrUnknown, currentTarget.Thing);
 	}
 
 	private BattleLogEntry_RangedImpact MakeImpactLog(Thing thing)
@@ -564,22 +564,22 @@ public class Verb_LaserEyeSweep : Verb
 		}
 	}
 
-	private void ThrowLineFlecks(float distance, Vector3 normalized)
+	private void ThrowLineFlecks(float distance, Vector3 direction)
 	{
 		if (verbProps.beamLineFleckDef == null)
 		{
 			return;
 		}
 		// One candidate fleck per unit of beam length. A length of 6.5 gives indices 0 to 6.
-		var num = 1 * distance;
-		for (var i = 0; i < num; i++)
+		var slotCount = 1 * distance;
+		for (var i = 0; i < slotCount; i++)
 		{
-			// i / num samples the chance curve from the eye end toward the far end.
-			if (Rand.Chance(verbProps.beamLineFleckChanceCurve.Evaluate(i / num)))
+			// i / slotCount samples the chance curve from the eye end toward the far end.
+			if (Rand.Chance(verbProps.beamLineFleckChanceCurve.Evaluate(i / slotCount)))
 			{
 				// Places the fleck somewhere within its unit-long slot, between i − 0.5 and i +
 				// 0.5 units along the beam.
-				var loc = i * normalized - normalized * Rand.Value + normalized / 2f;
+				var loc = i * direction - direction * Rand.Value + direction / 2f;
 				FleckMaker.Static(CasterEyeCellCenter + loc, caster.Map, verbProps.beamLineFleckDef);
 			}
 		}
@@ -606,21 +606,21 @@ public class Verb_LaserEyeSweep : Verb
 		eyeMote.Maintain();
 	}
 
-	private void ThrowEyeLineFlecks(Vector3 eyeCenter, float distance, Vector3 normalized)
+	private void ThrowEyeLineFlecks(Vector3 eyeCenter, float distance, Vector3 direction)
 	{
 		if (verbProps.beamLineFleckDef == null)
 		{
 			return;
 		}
-		var num = 1 * distance;
-		for (var i = 0; i < num; i++)
+		var slotCount = 1 * distance;
+		for (var i = 0; i < slotCount; i++)
 		{
 			// Half the chance of the centre-line flecks, since two eyes throw them.
-			if (!Rand.Chance(verbProps.beamLineFleckChanceCurve.Evaluate(i / num) * 0.5f))
+			if (!Rand.Chance(verbProps.beamLineFleckChanceCurve.Evaluate(i / slotCount) * 0.5f))
 			{
 				continue;
 			}
-			var loc = i * normalized - normalized * Rand.Value + normalized / 2f;
+			var loc = i * direction - direction * Rand.Value + direction / 2f;
 			var dataStatic = FleckMaker.GetDataStatic(eyeCenter + loc, caster.Map, verbProps.beamLineFleckDef);
 			dataStatic.instanceColor = LaserEyeColorUtility.GetLaserColor(LaserCasterPawn);
 			caster.Map.flecks.CreateFleck(dataStatic);
