@@ -89,8 +89,8 @@ namespace LaserEyeGeneLib
                 forbid: false);
 
             Find.LetterStack.ReceiveLetter(
-                (TaggedString)"激光眼基因包抵达",
-                (TaggedString)"一个装有激光眼基因的基因包通过空投舱降落在殖民地附近。将它放入基因库后，就可以在基因组装器中制作对应的异种胚种。",
+                "激光眼基因包抵达",
+                "一个装有激光眼基因的基因包通过空投舱降落在殖民地附近。将它放入基因库后，就可以在基因组装器中制作对应的异种胚种。",
                 LetterDefOf.PositiveEvent,
                 new LookTargets(genepack));
             // The flag is set only after the drop and the letter, which makes this the sole path

@@ -22,7 +22,7 @@ namespace LaserEyeGeneLib
 
             // Comparing enum values keeps only factions at Neolithic tech level or below, and
             // pawns with no faction or gene tracker were already skipped.
-            if ((int)__result.Faction.def.techLevel > (int)TechLevel.Neolithic)
+            if (__result.Faction.def.techLevel > TechLevel.Neolithic)
             {
                 return;
             }

@@ -83,7 +83,7 @@ public class Verb_LaserEyeSweep : Verb
 	/// <summary>
 	/// 1 right after a shot and falling to 0 just before the next one.
 	/// </summary>
-	private float ShotProgress => (float)ticksToNextPathStep / (float)TicksBetweenBurstShots;
+	private float ShotProgress => (float)ticksToNextPathStep / TicksBetweenBurstShots;
 
 	private Vector3 InterpolatedPosition
 	{
@@ -225,7 +225,7 @@ public class Verb_LaserEyeSweep : Verb
 		}
 		// A neighbour added earlier may later become a primary cell, so primary cells are removed
 		// from the secondary set here.
-		tmpSecondaryHighlightCells.RemoveWhere((IntVec3 cell) => tmpHighlightCells.Contains(cell));
+		tmpSecondaryHighlightCells.RemoveWhere(cell => tmpHighlightCells.Contains(cell));
 		if (tmpHighlightCells.Any())
 		{
 			GenDraw.DrawFieldEdges(tmpHighlightCells.ToList(),
@@ -527,14 +527,14 @@ public class Verb_LaserEyeSweep : Verb
 			baseDamage = verbProps.beamDamageDef.defaultDamage * damageFactor;
 		}
 		baseDamage *= DamageMultiplier;
-		var weaponDef = (base.EquipmentSource as Thing)?.def;
+		var weaponDef = EquipmentSource?.def;
 		return new DamageInfo(verbProps.beamDamageDef, baseDamage, verbProps.beamDamageDef.defaultArmorPenetration,
 			angleFlat, caster, null, weaponDef, DamageInfo.SourceCategory.ThingOrUnknown, currentTarget.Thing);
 	}
 
 	private BattleLogEntry_RangedImpact MakeImpactLog(Thing thing)
 	{
-		var weaponDef = (base.EquipmentSource as Thing)?.def;
+		var weaponDef = EquipmentSource?.def;
 		// Without an equipment source, no log entry is made and the damage is applied unlogged.
 		if (weaponDef == null)
 		{
