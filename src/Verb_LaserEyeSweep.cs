@@ -412,7 +412,7 @@ public class Verb_LaserEyeSweep : Verb
 			var randomOffset = direction * (Rand.Value * verbProps.beamMaxDeviation) - direction / 2f;
 			// Curvature term that bows each point along the aim axis by beamCurvature, shifted
 			// back by half of beamMaxDeviation.
-			var curvature = Mathf.Sin((i / (float)ShotsPerBurst + 0.5f) * 3.1415927f * 57.29578f) * verbProps.beamCurvature * -direction - direction * verbProps.beamMaxDeviation / 2f;
+			var curvature = Mathf.Sin((i / (float)ShotsPerBurst + 0.5f) * Mathf.PI * Mathf.Rad2Deg) * verbProps.beamCurvature * -direction - direction * verbProps.beamMaxDeviation / 2f;
 			pathList.Add(addRandomOffset ? point + (randomOffset + curvature) * widthFactor : point + curvature * widthFactor);
 			point += sideways * step;
 		}
@@ -571,7 +571,7 @@ public class Verb_LaserEyeSweep : Verb
 			return;
 		}
 		// One candidate fleck per unit of beam length. A length of 6.5 gives indices 0 to 6.
-		var slotCount = 1 * distance;
+		var slotCount = NumSubdivisionsPerUnitLength * distance;
 		for (var i = 0; i < slotCount; i++)
 		{
 			// i / slotCount samples the chance curve from the eye end toward the far end.
@@ -612,7 +612,7 @@ public class Verb_LaserEyeSweep : Verb
 		{
 			return;
 		}
-		var slotCount = 1 * distance;
+		var slotCount = NumSubdivisionsPerUnitLength * distance;
 		for (var i = 0; i < slotCount; i++)
 		{
 			// Half the chance of the centre-line flecks, since two eyes throw them.

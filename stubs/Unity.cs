@@ -74,6 +74,8 @@ namespace UnityEngine
 
     public static class Mathf
     {
+        public const float PI = 3.1415927f;
+        public const float Rad2Deg = 57.29578f;
         public static int Min(int a, int b) => Math.Min(a, b);
         public static float Min(float a, float b) => Math.Min(a, b);
         public static float Sin(float f) => (float)Math.Sin(f);
