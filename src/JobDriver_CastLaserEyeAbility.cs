@@ -55,8 +55,7 @@ namespace LaserEyeGeneLib
 
                 // A false result means the verb refused the target, so the job is ended rather
                 // than left waiting on a cast that never began.
-                bool cast = job.verbToUse.TryStartCastOn(target, destination, false, false, job.preventFriendlyFire);
-                if (!cast)
+                if (!job.verbToUse.TryStartCastOn(target, destination, false, false, job.preventFriendlyFire))
                 {
                     pawn.jobs.EndCurrentJob(JobCondition.Incompletable);
                 }

@@ -201,9 +201,8 @@ public class Verb_LaserEyeSweep : Verb
 		CalculatePath(target.CenterVector3, tmpPath, tmpPathCells, addRandomOffset: false);
 		foreach (var pathCell in tmpPathCells)
 		{
-			ShootLine resultingLine;
 			// Computed for every preview cell, but always from the caster to the same target.
-			bool hasShootLine = TryFindShootLineFromTo(caster.Position, target, out resultingLine);
+			bool hasShootLine = TryFindShootLineFromTo(caster.Position, target, out ShootLine resultingLine);
 			if ((verbProps.stopBurstWithoutLos && !hasShootLine) || !TryGetHitCell(resultingLine.Source, pathCell, out var hitCell))
 			{
 				continue;
